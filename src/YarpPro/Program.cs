@@ -111,7 +111,9 @@ public class Program
                                 if (string.IsNullOrEmpty(ip) && context.Connection.RemoteIpAddress != null &&
                                     !IPAddress.IsLoopback(context.Connection.RemoteIpAddress))
                                 {
-                                    ip = context.Connection.RemoteIpAddress.ToString();
+                                    ip = context.Connection.RemoteIpAddress.IsIPv4MappedToIPv6
+                                        ? context.Connection.RemoteIpAddress.MapToIPv4().ToString()
+                                        : context.Connection.RemoteIpAddress.ToString();
                                 }
 
                                 if (ip.Contains("."))
@@ -144,7 +146,8 @@ public class Program
                                 }
                                 else if (ip.Contains(":"))
                                 {
-                                    var strIp = ip.Split(":");
+                                    var strIp = IPAddress.Parse(ip).GetAddressBytes().Chunk(2)
+                                        .Select(g => (g[0] << 8 | g[1]).ToString("x")).ToArray();
                                     if (strIp.Length > 4)
                                     {
                                         key = strIp[0] + "." + strIp[1] + "." + strIp[2] + "." + strIp[3];
@@ -196,7 +199,9 @@ public class Program
                                 if (string.IsNullOrEmpty(ip) && context.Connection.RemoteIpAddress != null &&
                                     !IPAddress.IsLoopback(context.Connection.RemoteIpAddress))
                                 {
-                                    ip = context.Connection.RemoteIpAddress.ToString();
+                                    ip = context.Connection.RemoteIpAddress.IsIPv4MappedToIPv6
+                                        ? context.Connection.RemoteIpAddress.MapToIPv4().ToString()
+                                        : context.Connection.RemoteIpAddress.ToString();
                                 }
 
                                 if (ip.Contains("."))
@@ -229,7 +234,8 @@ public class Program
                                 }
                                 else if (ip.Contains(":"))
                                 {
-                                    var strIp = ip.Split(":");
+                                    var strIp = IPAddress.Parse(ip).GetAddressBytes().Chunk(2)
+                                        .Select(g => (g[0] << 8 | g[1]).ToString("x")).ToArray();
                                     if (strIp.Length > 4)
                                     {
                                         key = strIp[0] + "." + strIp[1] + "." + strIp[2] + "." + strIp[3];

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -10,6 +13,7 @@ namespace YarpPro.Tests;
 public class RateLimitTests
 {
     // kind: Fixed or Sliding, the one policy the proxy has, PermitLimit 2, named by the route /limited/.
+    // A client address starting with "@" is not sent in the header but connected from.
     private static async Task<int[]> Statuses(string kind, string path, params string[] clientAddresses)
     {
         await using var backend = await YarpProProcess.StartBackend();
@@ -27,9 +31,10 @@ public class RateLimitTests
         var statuses = new List<int>();
         foreach (var address in clientAddresses)
         {
-            var answer = await proxy.Get(path, headers =>
+            var from = address?.StartsWith('@') == true ? address.Substring(1) : null;
+            var answer = await proxy.Get(from == null ? path : $"http://{from}:{proxy.Http.Port}{path}", headers =>
             {
-                if (address != null) headers.TryAddWithoutValidation("X-Real-IP", address);
+                if (address != null && from == null) headers.TryAddWithoutValidation("X-Real-IP", address);
             });
             statuses.Add((int)answer.StatusCode);
         }
@@ -83,9 +88,22 @@ public class RateLimitTests
         LastIsRejected("::ffff:8.8.1.1", "8.8.2.2", "8.8.3.3");
         // IPv6 is grouped by its first four groups
         LastIsRejected("2001:db8:1:2::1", "2001:db8:1:3::1", "2001:db8:1:2::2", "2001:db8:1:2::3");
+        // also when zeros among them are written compressed
+        LastIsRejected("2001:db8::1", "2001:db8:0:0:9::1", "2001:db9::1", "2001:db8::2");
         // a header that is no address falls back to the remote address: loopback is one shared group
         LastIsRejected("not-an-address", null, null);
 
         Assert.Equal(expected, await Statuses(kind, "/limited/page", addresses.ToArray()));
+
+        // an IPv4 client comes in mapped to IPv6, as the proxy listens on all addresses, and is grouped as IPv4:
+        // from this machine's own address, if it has one beside loopback, next to a neighbour sent in the header
+        var own = NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(i => i.GetIPProperties().UnicastAddresses.Select(a => a.Address))
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        if (own == null) return;
+        var neighbour = own.GetAddressBytes();
+        neighbour[3] ^= 1;
+        var next = new IPAddress(neighbour).ToString();
+        Assert.Equal(new[] { 200, 200, 429 }, await Statuses(kind, "/limited/page", next, next, "@" + own));
     }
 }

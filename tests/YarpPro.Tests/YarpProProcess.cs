@@ -36,7 +36,8 @@ public sealed class YarpProProcess : IDisposable
     {
         Http = new Uri($"http://127.0.0.1:{FreePort()}");
         Https = https ? new Uri($"https://127.0.0.1:{FreePort()}") : null;
-        var urls = https ? $"{Http};{Https}" : Http.ToString();
+        // it listens on all addresses, as a proxy does, and is asked on loopback
+        var urls = (https ? $"{Http};{Https}" : Http.ToString()).Replace("127.0.0.1", "*");
         var command = launcher
             .Concat(new[] { "dotnet", Path.Combine(AppContext.BaseDirectory, "YarpPro.dll"), "--urls", urls })
             .Concat(settings.Select(setting => "--" + setting))
